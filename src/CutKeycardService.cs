@@ -47,13 +47,13 @@ namespace CutKeycard
         private static string mFilename = WebConfigManager.Download_Path + "cutkeycard.dat";
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
+            // Timer ticks arrive on thread-pool threads. A tick that finds mBusy set returns
+            // without reading the file, and before the try, so only the tick that set it clears it.
+            if (mBusy)
+                return;
+
             try
             {
-                // Timer ticks arrive on thread-pool threads. A tick that finds mBusy set returns
-                // without reading the file.
-                if (mBusy)
-                    return;
-
                 mBusy = true;
 
                 try
