@@ -20,6 +20,15 @@ namespace CutKeycard
 
         public static string CheckInGuest(int pResID)
         {
+            return CheckInGuest(pResID, getHotelTronixCardID);
+        }
+
+        /// <summary>
+        /// The exchange for every encoder that speaks this frame (SuhVingCardInterface too).
+        /// pGetTerminalID gives the encoder address once the booking may be cut.
+        /// </summary>
+        internal static string CheckInGuest(int pResID, Func<string> pGetTerminalID)
+        {
             if (pResID <= 0)
                 return "";
 
@@ -34,9 +43,8 @@ namespace CutKeycard
             if (!SdlCache.Interfaces.AllowDuplicateKeyCards && res.KeyCardCreated)
                     return "Re-cut of key cards not permitted.";
 
-            // Never empty, because getHotelTronixCardID falls back to KeyCardDeviceID and then to
-            // "00".
-            string terminalID = getHotelTronixCardID();
+            // Never empty, because getCardID falls back to KeyCardDeviceID and then to "00".
+            string terminalID = pGetTerminalID();
             
             if (string.IsNullOrEmpty(terminalID))
                 return "";
@@ -117,12 +125,17 @@ namespace CutKeycard
             return "";
         }
 
-        /// <summary>
-        /// Terminal address comes from registry value HotelTronixCardID under the venue key,
-        /// created if missing. Otherwise it is KeyCardDeviceID as two digits (7 gives "07"), and
-        /// failing that "00".
-        /// </summary>
         private static string getHotelTronixCardID()
+        {
+            return getCardID("HotelTronixCardID");
+        }
+
+        /// <summary>
+        /// Terminal address comes from registry value pValueName under the venue key, created if
+        /// missing. Otherwise it is KeyCardDeviceID as two digits (7 gives "07"), and failing that
+        /// "00".
+        /// </summary>
+        internal static string getCardID(string pValueName)
         {
             string cardID = string.Empty;
             RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Lordalia\LO" + SdlCache.ActiveVenueID.ToString(), true);
@@ -132,7 +145,7 @@ namespace CutKeycard
 
             if (key != null)
             {
-                object card_id = key.GetValue("HotelTronixCardID");
+                object card_id = key.GetValue(pValueName);
                 if (card_id != null)
                     cardID = card_id.ToString();
             }
@@ -222,7 +235,7 @@ namespace CutKeycard
         /// 0x03 is included. For 02 41 03 the result is 0x41 ^ 0x03 = 0x42. Null or empty input
         /// gives 0.
         /// </summary>
-        private static byte GetBCC(byte[] inputStream)
+        internal static byte GetBCC(byte[] inputStream)
         {
             if (inputStream == null || inputStream.Length == 0)
                 return 0;
