@@ -18,6 +18,7 @@ namespace CutKeycard
     {
         private const byte STX = 0x02;
         private const byte ETX = 0x03;
+        private const byte NAK = 0x15;
         private const byte SEPARATOR = 0xB3;
 
         public static string CheckInGuest(int pResID)
@@ -67,7 +68,7 @@ namespace CutKeycard
 
                 // Up to 15 s for ACK and the answer frame through its LRC; a NAK ends the wait.
                 Stopwatch sw = Stopwatch.StartNew();
-                while (sw.ElapsedMilliseconds < 15000 && (answer.Count == 0 || answer[0] != 0x15) && (answer.IndexOf(ETX) < 0 || answer.IndexOf(ETX) == answer.Count - 1))
+                while (sw.ElapsedMilliseconds < 15000 && (answer.Count == 0 || answer[0] != NAK) && (answer.IndexOf(ETX) < 0 || answer.IndexOf(ETX) == answer.Count - 1))
                 {
                     if (socket.Available > 0)
                     {
