@@ -39,7 +39,7 @@ namespace CutKeycard
             SdlDB.WriteLog("API Service Stopped (CutKeyCard)", LogType.Debug);
         }
 
-        private static bool mBusy = false;
+        private static int mBusy = 0;
         /// <summary>
         /// Set once when the type loads, from WebConfigManager.Download_Path. It is not re-read
         /// while the service runs.
@@ -47,15 +47,15 @@ namespace CutKeycard
         private static string mFilename = WebConfigManager.Download_Path + "cutkeycard.dat";
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // Timer ticks arrive on thread-pool threads. A tick that finds mBusy set returns
-            // without reading the file, and before the try, so only the tick that set it clears it.
-            if (mBusy)
+            // Timer ticks arrive on thread-pool threads. Exchange sets mBusy and returns its old
+            // value in one step, so only one tick at a time gets past it. A tick that finds it set
+            // returns without reading the file, and before the try, so only the tick that set it
+            // clears it.
+            if (System.Threading.Interlocked.Exchange(ref mBusy, 1) == 1)
                 return;
 
             try
             {
-                mBusy = true;
-
                 try
                 {
                     int pResID = loadResID();
@@ -73,7 +73,7 @@ namespace CutKeycard
             }
             finally
             {
-                mBusy = false;
+                mBusy = 0;
             }
         }
 
