@@ -80,6 +80,7 @@ namespace CutKeycard
         public static string CheckInGuest(int pResID)
         {
             string error = "";
+            bool session = false;
             try
             {
                 // Each early return here gives an empty string, which CutKey logs as a completed
@@ -107,6 +108,7 @@ namespace CutKeycard
                 // Init returns 0 on success, and any other value is looked up in getFailReason. A
                 // session is opened for each card and closed by endsession below.
                 result = Init(getVingCardID(), SdlCache.Interfaces.KeyCardHostName.ToCharArray(), SdlCache.ActiveUser.Lastname.ToCharArray(), SdlCache.Interfaces.KeyCardPortNumber, getPublisherID(SdlCache.Interfaces.KeyCardUserType), getTMPublisherID(SdlCache.Interfaces.KeyCardUserGroup));
+                session = true;
                 if (result == 0)
                 {
                     // Validity window is arrival yyyyMMdd, arrival time without colons, departure
@@ -134,13 +136,20 @@ namespace CutKeycard
                 }
                 else
                     error = (getFailReason(result)) + " !";
-
-                // Reached both after a failed Init and after an encode attempt.
-                endsession();
             }
             catch (Exception ex)
             {
+                // The exception's message goes back to CutKey, which logs it instead of a
+                // completed cut.
                 SdlDB.WriteLog(ex, LogType.Comm);
+                error = ex.Message;
+            }
+            finally
+            {
+                // Reached after a failed Init, after an encode attempt and after an exception
+                // once Init has been called.
+                if (session)
+                    endsession();
             }
 
             return error;
@@ -271,6 +280,7 @@ namespace CutKeycard
                 object card_id = key.GetValue("VingCardID");
                 if (card_id != null)
                     int.TryParse(card_id.ToString(), out id);
+                key.Close();
             }
             return id;
         }

@@ -27,5 +27,15 @@ namespace CutKeycard.Tests
             Assert.Contains("This version of the lock software is not supported !", Hotel.Log);
             Assert.False(Hotel.KeyCardCreated);
         }
+
+        [Fact]
+        public void ExceptionIsNotLoggedAsACompletedCut()
+        {
+            Hotel.Seed(KeyCardProvider.ADEL);
+            Hotel.Execute("DELETE FROM SdUsers");
+            CutKeycard.CutKey(1);
+            Assert.Contains("NullReferenceException", Hotel.Log);
+            Assert.DoesNotContain("Cutting card completed.", Hotel.Log);
+        }
     }
 }
