@@ -60,11 +60,12 @@ namespace CutKeycard
                 string resData = string.Empty;
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
-                // getSocketData does not block, so this loop polls until a reply arrives or 15000
-                // ms pass. On timeout resData stays empty and the method returns "".
-                while (string.IsNullOrEmpty(resData))
+                // getSocketData does not block, so this loop polls until the reply's ETX arrives or
+                // 15000 ms pass, appending each read. On timeout with nothing read resData stays
+                // empty and the method returns "".
+                while (!resData.Contains("ETX"))
                 {
-                    resData = getSocketData(pMiwaInterface, 1024);
+                    resData += getSocketData(pMiwaInterface, 1024);
                     if (sw.ElapsedMilliseconds >= 15000)
                         break;
                 }
@@ -148,6 +149,7 @@ namespace CutKeycard
                 object card_id = key.GetValue(pValueName);
                 if (card_id != null)
                     cardID = card_id.ToString();
+                key.Close();
             }
 
             if (string.IsNullOrEmpty(cardID) && SdlCache.Interfaces.KeyCardDeviceID > 0)
@@ -225,7 +227,9 @@ namespace CutKeycard
             }
             catch (System.Exception e)
             {
+                // A request that could not be sent ends the cut, so CutKey logs the failure.
                 SdlDB.WriteLog(e, LogType.Comm);
+                throw;
             }
             SdlDB.WriteLog("RequestData: " + pData + " - " + str, LogType.Comm);
         }
@@ -265,10 +269,9 @@ namespace CutKeycard
                 if (pSocket.Available > 0)
                 {
                     byte[] buffer = new byte[1024];
-                    // Reads whatever has arrived, at most 1024 bytes, in a single Receive.
-                    pSocket.Receive(buffer);
-                    // The whole buffer is decoded, so unused zero bytes become '\0' characters at
-                    // the end of the string.
+                    // Reads whatever has arrived, at most 1024 bytes, in a single Receive, and
+                    // decodes only the bytes received.
+                    Array.Resize(ref buffer, pSocket.Receive(buffer));
                     returnData = GetString(buffer);
                     SdlDB.WriteLog("ResponseData: " + returnData, LogType.Comm);
                 }
@@ -288,14 +291,14 @@ namespace CutKeycard
             for (int index = 0; index < bytes.Length; index++)
             {
                 // Control bytes become the words STX, ETX, ACK and NAK, which the parsers search
-                // for. Byte 0x0f is the one shown as NAK.
+                // for.
                 if (bytes[index] == 0x02)
                     str += "STX";
                 else if (bytes[index] == 0x03)
                     str += "ETX";
                 else if (bytes[index] == 0x06)
                     str += "ACK";
-                else if (bytes[index] == 0x0f)
+                else if (bytes[index] == 0x15)
                     str += "NAK";
                 else
                     str += Encoding.ASCII.GetString(new byte[] { bytes[index] });
@@ -337,8 +340,9 @@ namespace CutKeycard
 
             outputStream = new List<byte>();
             
-            // A plain "ACK" is sent as 00 06 followed by its check byte 06.
-            if (pData.Contains("ACK"))
+            // A plain "ACK" is sent as 00 06 followed by its check byte 06. A name holding these
+            // letters is sent as it is.
+            if (pData == "ACK")
             {
                 pData = pData.Replace("ACK", string.Empty);
                 outputStream.Add(0x00);

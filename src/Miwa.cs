@@ -47,10 +47,10 @@ namespace CutKeycard
                 string resData = string.Empty;
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
-                // Each poll replaces resData with the latest read rather than appending to it.
+                // Each poll appends the latest read, so a reply split across reads is kept whole.
                 while (!resData.Contains("ETX"))
                 {
-                    resData = getSocketData(pMiwaInterface, 7);
+                    resData += getSocketData(pMiwaInterface, 7);
                     if (sw.ElapsedMilliseconds >= 15000)
                         break;
                 }
@@ -74,9 +74,9 @@ namespace CutKeycard
 
                 resData = string.Empty;
                 sw.Start();
-                while (!resData.Contains("PIC") && !resData.Contains("RER"))
+                while (!resData.Contains("ETX"))
                 {
-                    resData = getSocketData(pMiwaInterface, 8);
+                    resData += getSocketData(pMiwaInterface, 8);
                     if (sw.ElapsedMilliseconds >= 15000)
                         break;
                 }
@@ -130,6 +130,7 @@ namespace CutKeycard
                 object card_id = key.GetValue("MiwaCardID");
                 if (card_id != null)
                     cardID = card_id.ToString();
+                key.Close();
             }
 
             if (string.IsNullOrEmpty(cardID) && SdlCache.Interfaces.KeyCardDeviceID > 0)
@@ -187,11 +188,11 @@ namespace CutKeycard
             issueRequest += "GA";
 
             issueRequest += res.DateArrival.ToString("yyMMdd");
-            // An empty start or end time adds nothing, so every later field shifts left by four
-            // characters.
-            issueRequest += !string.IsNullOrEmpty(res.StartTime) ? res.StartTime.Replace(":", string.Empty) : string.Empty;
+            // An empty start or end time takes the venue's arrival or departure time, so the
+            // fields keep their width.
+            issueRequest += (!string.IsNullOrEmpty(res.StartTime) ? res.StartTime : SdlCache.ActiveVenueTimeArrive).Replace(":", string.Empty);
             issueRequest += res.DateDeparture.ToString("yyMMdd");
-            issueRequest += !string.IsNullOrEmpty(res.EndTime) ? res.EndTime.Replace(":", string.Empty) : string.Empty;
+            issueRequest += (!string.IsNullOrEmpty(res.EndTime) ? res.EndTime : SdlCache.ActiveVenueTimeDepart).Replace(":", string.Empty);
 
             string productname = SdlCache.GetProductName(res.ProductID);
             // Left-padded with zeros to 8 characters, so "101" becomes "00000101". Longer names
@@ -277,7 +278,8 @@ namespace CutKeycard
                 if (pSocket.Available > 0)
                 {
                     byte[] buffer = new byte[1024];
-                    pSocket.Receive(buffer);
+                    // Only the bytes received are decoded.
+                    Array.Resize(ref buffer, pSocket.Receive(buffer));
                     returnData = GetString(buffer);
                     SdlDB.WriteLog("ResponseData: " + returnData, LogType.Comm);
                 }
@@ -302,7 +304,7 @@ namespace CutKeycard
                     str = str + "ETX";
                 else if (bytes[index] == 0x06)
                     str = str + "ACK";
-                else if (bytes[index] == 0x0f)
+                else if (bytes[index] == 0x15)
                     str = str + "NAK";
                 else
                     str = str + Encoding.ASCII.GetString(new byte[] { bytes[index] });
@@ -339,8 +341,9 @@ namespace CutKeycard
 
             outputStream = new List<byte>();
 
-            // "ACK" is removed from anywhere in the string before the frame is built.
-            if (pData.Contains("ACK"))
+            // Only a plain "ACK" is sent as 00 06 followed by its check byte 06. The markers are
+            // matched only where they stand, so a room name holding these letters is sent as it is.
+            if (pData == "ACK")
             {
                 pData = pData.Replace("ACK", string.Empty);
                 outputStream.Add(0x00);
@@ -351,14 +354,14 @@ namespace CutKeycard
             // and "<ETX>".
             if (pData.Contains("STX"))
             {
-                pData = pData.Replace("STX", string.Empty);
+                pData = pData.Remove(pData.IndexOf("STX"), 3);
                 outputStream.Add(createByte(0, 2));
             }
             if (pData.Contains("ETX"))
             {
-                // Everything from the first ETX onward is dropped, and 0x03 is appended after the
+                // Everything from the last ETX onward is dropped, and 0x03 is appended after the
                 // payload instead.
-                pData = pData.Substring(0, pData.IndexOf("ETX"));
+                pData = pData.Substring(0, pData.LastIndexOf("ETX"));
                 postAmbule.Add(createByte(0, 0x03));
             }
             outputStream.AddRange(Encoding.ASCII.GetBytes(pData));

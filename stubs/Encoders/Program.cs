@@ -1,7 +1,7 @@
 // Stand-in for the lock systems that CutKeycard talks to over TCP and that can't be had here: the
 // Miwa and HotelTronix/VingCard encoder terminals and the Salto lock server. It encodes no card: it
 // parses each request, checks its BCC or LRC, prints the card it would encode and answers done or
-// the matching failure code.
+// the matching failure code, in two TCP segments.
 //   mono Encoders.exe miwa|vingcard|salto PORT     (listens on 127.0.0.1; vingcard serves HotelTronix too)
 using System;
 using System.Collections.Generic;
@@ -11,6 +11,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace Encoders
 {
@@ -43,7 +44,11 @@ namespace Encoders
                         {
                             string text = new string(payload.Select(b => (char)b).ToArray());
                             byte[] answer = args[0] == "miwa" ? Miwa(text, checkOk) : args[0] == "vingcard" ? VingCard(text, checkOk) : Salto(text, checkOk);
-                            stream.Write(answer, 0, answer.Length);
+                            // Like a terminal behind a serial-to-network bridge, the answer goes out in
+                            // two TCP segments.
+                            stream.Write(answer, 0, answer.Length / 2);
+                            Thread.Sleep(100);
+                            stream.Write(answer, answer.Length / 2, answer.Length - answer.Length / 2);
                         }
                     }
                     catch (IOException ex)

@@ -58,6 +58,15 @@ namespace CutKeycard.Tests
             Assert.True(Hotel.KeyCardCreated);
         }
 
+        [Fact]
+        public void MiwaCutsABookingWithoutStartAndEndTime()
+        {
+            Hotel.Seed(KeyCardProvider.MIWA, mStandIns.Ports["miwa"]);
+            Hotel.Execute("UPDATE SdReservations SET StartTime = '', EndTime = ''");
+            CutKeycard.CutKey(1);
+            Assert.Contains("Successfully Completed!", Hotel.Log);
+        }
+
         [Theory]
         [InlineData(KeyCardProvider.MIWA, "miwa", "UPDATE SdReservations SET DateDeparture = DateArrival", "Failed to write!")]
         [InlineData(KeyCardProvider.HOTELTRONIX, "vingcard", "UPDATE SdProducts SET Name = ''", "Invalid room number")]
