@@ -50,11 +50,11 @@ namespace CutKeycard
                 return "";
 
             // One connection per card. The using block closes it on every path.
-            using (Socket pMiwaInterface = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            using (Socket pHotelTronixInterface = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
-                pMiwaInterface.Connect(SdlCache.Interfaces.KeyCardHostName, SdlCache.Interfaces.KeyCardPortNumber);
+                pHotelTronixInterface.Connect(SdlCache.Interfaces.KeyCardHostName, SdlCache.Interfaces.KeyCardPortNumber);
 
-                sendData(pMiwaInterface, res, terminalID);
+                sendData(pHotelTronixInterface, res, terminalID);
 
                 //6 - Maksimalt 15 sekunder på svar fra HotelTronix
                 string resData = string.Empty;
@@ -65,7 +65,7 @@ namespace CutKeycard
                 // empty and the method returns "".
                 while (!resData.Contains("ETX"))
                 {
-                    resData += getSocketData(pMiwaInterface, 1024);
+                    resData += getSocketData(pHotelTronixInterface, 1024);
                     if (sw.ElapsedMilliseconds >= 15000)
                         break;
                 }
