@@ -1,6 +1,4 @@
 using System;
-using System.ServiceProcess;
-using System.Timers;
 using SdlBase;
 using SdlBase.LordaliaWCF.Enums;
 using static SdlBase.SdlDB;
@@ -70,10 +68,10 @@ namespace CutKeycard
                 if (SdlDB.DBServer == null)
                 {
                     SdlDB.WriteLog("Establishing Server Connection.", LogType.Debug);
-                    SdlDB sdlDB = new SdlDB(ShAppTypes.sh_app_api);
+                    new SdlDB(ShAppTypes.sh_app_api);
                     SdlDB.Active = true;
                     SdlDB.WriteLog("Loading Cache.", LogType.Debug);
-                    SdlCache sdlCache = new SdlCache(false);
+                    new SdlCache(false);
                 }
             }
             catch (Exception ex)

@@ -4,7 +4,6 @@ using System.ServiceProcess;
 using System.IO;
 using System.Timers;
 using SdlBase;
-using SdlBase.LordaliaWCF.Enums;
 using static SdlBase.SdlDB;
 
 namespace CutKeycard
@@ -64,12 +63,12 @@ namespace CutKeycard
                 }
                 catch (Exception ex)
                 {
-                    SdlDB.WriteLog(ex, SdlBase.SdlDB.LogType.Debug);
+                    SdlDB.WriteLog(ex, LogType.Debug);
                 }
             }
             catch (Exception ex)
             {
-                SdlDB.WriteLog(ex, SdlBase.SdlDB.LogType.Debug);
+                SdlDB.WriteLog(ex, LogType.Debug);
             }
             finally
             {

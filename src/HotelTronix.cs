@@ -199,11 +199,11 @@ namespace CutKeycard
             for (int i = 0; i < data.Count; i++)
             {
                 // An empty entry is skipped together with its separator.
-                if (data[i].ToString().Length > 0)
+                if (data[i].Length > 0)
                 {
                     if (i > 1)
                         sendData = sendData + "|";
-                    sendData = sendData + data[i].ToString();
+                    sendData = sendData + data[i];
                 }
             }
 
@@ -287,7 +287,6 @@ namespace CutKeycard
         private static string GetString(byte[] bytes)
         {
             string str = string.Empty;
-            List<byte> lstBytes = new List<byte>();
             for (int index = 0; index < bytes.Length; index++)
             {
                 // Control bytes become the words STX, ETX, ACK and NAK, which the parsers search

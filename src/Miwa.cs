@@ -295,7 +295,6 @@ namespace CutKeycard
         private static string GetString(byte[] bytes)
         {
             string str = string.Empty;
-            List<byte> lstBytes = new List<byte>();
             for (int index = 0; index < bytes.Length; index++)
             {
                 if (bytes[index] == 0x02)

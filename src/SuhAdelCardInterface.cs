@@ -1,10 +1,7 @@
 using System;
 using SdlBase;
 using SdlBase.LordaliaWCF;
-using System.Net.Sockets;
-using System.Threading;
 using static SdlBase.SdlDB;
-using SdlBase.LordaliaWCF.Enums;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 
@@ -114,11 +111,11 @@ namespace CutKeycard
                     // Validity window is arrival yyyyMMdd, arrival time without colons, departure
                     // yyyyMMdd, then departure time. With times such as "14:00" and "11:00" this
                     // is 24 characters (8+4+8+4).
-                    char[] data = ((res.DateArrival.ToString("yyyyMMdd") + SdlCache.ActiveVenueTimeArrive.Replace(":", "").ToString() + res.DateDeparture.ToString("yyyyMMdd") + SdlCache.ActiveVenueTimeDepart.Replace(":", "").ToString()).ToCharArray());
+                    char[] data = (res.DateArrival.ToString("yyyyMMdd") + SdlCache.ActiveVenueTimeArrive.Replace(":", "") + res.DateDeparture.ToString("yyyyMMdd") + SdlCache.ActiveVenueTimeDepart.Replace(":", "")).ToCharArray();
                     char[] product_id = SdlCache.GetProductName(res.ProductID).ToCharArray();
-                    char[] gate_id = ("010203").ToCharArray();
+                    char[] gate_id = "010203".ToCharArray();
                     // Only the first contact's name and ID are written to the card.
-                    char[] name = ((res.Contacts[0].Firstname + " " + res.Contacts[0].Lastname).ToCharArray());
+                    char[] name = (res.Contacts[0].Firstname + " " + res.Contacts[0].Lastname).ToCharArray();
                     char[] contactID = res.Contacts[0].ContactID.ToString().ToCharArray();
                     char[] track1 = "".ToCharArray();
                     char[] track2 = "".ToCharArray();
@@ -132,10 +129,10 @@ namespace CutKeycard
                         DBServer.SetDataSet1(sql);
                     }
                     else
-                        error = (getFailReason(result)) + " !";
+                        error = getFailReason(result) + " !";
                 }
                 else
-                    error = (getFailReason(result)) + " !";
+                    error = getFailReason(result) + " !";
             }
             catch (Exception ex)
             {
