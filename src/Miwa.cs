@@ -197,30 +197,34 @@ namespace CutKeycard
             string productname = SdlCache.GetProductName(res.ProductID);
             // Left-padded with zeros to 8 characters, so "101" becomes "00000101". Longer names
             // are not shortened.
-            for (; productname.Length < 8; )
+            while (productname.Length < 8)
                 productname = "0" + productname;
             issueRequest += productname;
             string str = string.Empty;
-            for (; str.Length < 40; str = str + "0") { }
+            while (str.Length < 40)
+                str = str + "0";
             issueRequest += str;
 
             str = string.Empty;
-            for (; str.Length < 32; str = str + "0") { }
+            while (str.Length < 32)
+                str = str + "0";
             issueRequest += str;
 
             str = string.Empty;
-            for (; str.Length < 40; str = str + "N") { }
+            while (str.Length < 40)
+                str = str + "N";
             issueRequest += str;
 
             issueRequest += "01";
 
             str = string.Empty;
-            for (; str.Length < 37; str = str + "0") { }
+            while (str.Length < 37)
+                str = str + "0";
             issueRequest += str;
 
             string username = SdlCache.ActiveUserID.ToString();
             // Left-padded with zeros to 6 digits, so "42" becomes "000042".
-            for (; username.Length < 6; )
+            while (username.Length < 6)
                 username = "0" + username;
             issueRequest += username;
 
